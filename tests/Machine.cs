@@ -13,7 +13,8 @@ namespace ZeroFrame.Tests {
     /// </summary>
     public class Machine : IDisposable {
         public const string Root = "/tmp/zeroframe-tests";
-        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public static readonly string Stubs = Path.Combine(Repo, "stubs");
         public static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZeroFrame");
         private static readonly string Saved = Data + ".before-tests";
         public readonly string OldPath = Environment.GetEnvironmentVariable("PATH");
