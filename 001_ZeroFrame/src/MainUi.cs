@@ -564,13 +564,15 @@ namespace ZeroFrame {
         }
 
         private async void ApplySelected() {
-            // A second Apply while a run is in progress is ignored.
+            // A second Apply while a run is in progress, or while this one checks and asks, is
+            // ignored.
             if (busy) return;
             // The selection keeps the order of engine.Tweaks, not the order in which switches were
             // clicked.
             var sel = engine.Tweaks.Where(t => boxes.ContainsKey(t) && boxes[t].IsChecked == true).ToList();
             if (sel.Count == 0) { MessageBox.Show(Window, "Turn on at least one tweak first.", "Zero Frame", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             bool heavy = sel.Any(t => t.IsTool);
+            busy = true;
             // HasBaseline runs off the UI thread. Its result only changes the wording and the
             // default button of the prompt below.
             bool hadPoint = await Task.Run(delegate { return Engine.HasBaseline(); });
@@ -579,7 +581,7 @@ namespace ZeroFrame {
                 "Create a Windows restore point before applying " + sel.Count + " tweaks?\n\nYes: create one first (recommended the first time).\nNo: apply without one. Every change can still be undone from Undo & tools.\nCancel: don't change anything." + (hadPoint ? "\n\nYou already have a Zero Frame restore point on this PC." : "") + (heavy ? "\n\nMaintenance jobs can take 10 to 30 minutes." : ""),
                 "Zero Frame", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, hadPoint ? MessageBoxResult.No : MessageBoxResult.Yes);
             // Closing the dialog without choosing is treated the same as Cancel.
-            if (choice == MessageBoxResult.Cancel || choice == MessageBoxResult.None) return;
+            if (choice == MessageBoxResult.Cancel || choice == MessageBoxResult.None) { busy = false; return; }
             bool makePoint = choice == MessageBoxResult.Yes;
             SetBusy(true, "Working… you can keep using your PC.");
             // A null result means the restore point could not be created and nothing was applied.

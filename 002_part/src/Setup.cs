@@ -181,9 +181,14 @@ internal static class Setup {
                 "Uninstall " + AppName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (answer == DialogResult.Cancel) return 0;
             // Settings are put back only on Yes and only while the app is still on disk. A quiet
-            // uninstall never puts them back.
-            if (answer == DialogResult.Yes && File.Exists(AppExe))
-                Launch(AppExe, "--undo --yes", true);
+            // uninstall never puts them back. If the app can't be started, nothing is removed.
+            if (answer == DialogResult.Yes && File.Exists(AppExe)
+                && !Launch(AppExe, "--undo --yes", true)) {
+                MessageBox.Show("Windows didn't start " + AppName + ", so your settings were not " +
+                    "put back and nothing was removed.", "Uninstall " + AppName,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return 1;
+            }
         }
 
         // Gives the app time to close after the undo step.
