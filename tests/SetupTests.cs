@@ -13,7 +13,7 @@ namespace ZeroFrame.Tests {
     [Collection("machine")]
     public class SetupTests {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string SetupExe = Path.Combine(Machine.Repo, "002_part", "bin",
+        private static readonly string SetupExe = Path.Combine(Machine.Repo, "Setup", "bin",
             new DirectoryInfo(Bin).Parent.Name, "net48", "Zero Frame Setup.exe");
 
         private static string Install(string home) {
@@ -45,7 +45,7 @@ namespace ZeroFrame.Tests {
             // says only that; the files are what the install did.
             Run(home, "/quiet");
             Assert.Equal(File.ReadAllBytes(Path.Combine(Bin, "ZeroFrame.exe")), File.ReadAllBytes(Path.Combine(dir, "ZeroFrame.exe")));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Machine.Repo, "002_part", "README.txt")), File.ReadAllBytes(Path.Combine(dir, "README.txt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Machine.Repo, "Setup", "README.txt")), File.ReadAllBytes(Path.Combine(dir, "README.txt")));
             Assert.Equal(File.ReadAllBytes(SetupExe), File.ReadAllBytes(Path.Combine(dir, "Zero Frame Setup.exe")));
             Assert.All(legacy, name => Assert.False(File.Exists(Path.Combine(dir, name)), name));
         }
