@@ -620,13 +620,13 @@ namespace ZeroFrame {
             try {
                 Dictionary<string, object> info = await Task.Run(delegate {
                     // TLS 1.2 is set for the whole process before the request is made.
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                    using (var wc = new System.Net.WebClient()) {
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                    using (var wc = new WebClient()) {
                         // The tick count in the query string makes every request URL unique, so a
                         // cached copy is never served.
                         string raw = wc.DownloadString("https://www.product-site.example/version.json?t=" + DateTime.Now.Ticks);
                         // A leading byte-order mark is stripped before parsing the JSON.
-                        return (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(raw.TrimStart('\uFEFF'));
+                        return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(raw.TrimStart('\uFEFF'));
                     }
                 });
                 // An update is offered only if both "version" and "setup" are present and the
