@@ -666,8 +666,7 @@ namespace ZeroFrame {
                     File.Delete(tmp);
                     throw new Exception("The download didn't match the published checksum, so it was discarded.");
                 }
-                var psi = new ProcessStartInfo(tmp, "/update") { UseShellExecute = true };
-                Process.Start(psi);
+                Process.Start(new ProcessStartInfo(tmp, "/update") { UseShellExecute = true });
                 // The app exits right after starting the installer with "/update". Busy state is
                 // never cleared on this path.
                 Application.Current.Shutdown();

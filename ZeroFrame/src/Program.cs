@@ -64,8 +64,7 @@ namespace ZeroFrame
                 ev.Handled = true;
             };
 
-            MainUi main = new MainUi(selfTest);
-            return app.Run(main.Window);
+            return app.Run(new MainUi(selfTest).Window);
         }
     }
 }
